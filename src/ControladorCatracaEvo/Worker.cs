@@ -160,12 +160,12 @@ namespace ControladorCatracaEvo
                         await TentarSincronizarBaseEspecifica(cli);
 
                         Logger.Gravar($"[{catraca.Ip}] 🔍 Configurando NSR base da catraca no boot...", "CONFIG");
+                        int nsrGravado = LerNsrGravado(catraca.Ip); // antes do RQ: a resposta dele já regrava o NSR
                         int nsrReal = await ObterNsrComSocketPrincipal(cli);
                         int nsrAtual = nsrReal;
 
                         if (nsrAtual > 0)
                         {
-                            int nsrGravado = LerNsrGravado(catraca.Ip);
                             _ultimoNsrPorIp[catraca.Ip] = nsrAtual.ToString();
                             AtualizarNsrGravado(catraca.Ip, nsrAtual);
 
@@ -418,16 +418,16 @@ namespace ControladorCatracaEvo
                 if (cli != null && cli.IsConectado())
                 {
                     await TentarSincronizarBaseEspecifica(cli);
+                    int nsrGravado = LerNsrGravado(catraca.Ip); // antes do RQ: a resposta dele já regrava o NSR
                     int nsrReal = await ObterNsrComSocketPrincipal(cli);
                     int nsrAtual = nsrReal;
                     if (nsrAtual > 0)
                     {
-                        int nsrGravado = LerNsrGravado(catraca.Ip);
                         _ultimoNsrPorIp[catraca.Ip] = nsrAtual.ToString();
                         AtualizarNsrGravado(catraca.Ip, nsrAtual);
-                        int diferenca = 3;
                         int nsrInicio = Math.Max(1, nsrAtual - 3);
-                        if (nsrGravado > 0 && nsrAtual > nsrGravado) { diferenca = nsrAtual - nsrGravado; nsrInicio = nsrGravado; }
+                        if (nsrGravado > 0 && nsrAtual > nsrGravado) nsrInicio = nsrGravado + 1;
+                        int diferenca = nsrAtual - nsrInicio + 1;
                         await ColetarRegistrosPeriodoQuedaAsync(cli, diferenca, nsrInicio.ToString());
                     }
                 }
