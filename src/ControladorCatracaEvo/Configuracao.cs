@@ -71,7 +71,7 @@ namespace ControladorCatracaEvo
                 File.WriteAllBytes(ARQUIVO, bytes);
                 _versaoConhecida = Versao(bytes);
             }
-            Logger.Gravar($"💾 Configuração salva por {origem ?? "o próprio sistema"}. Regras em vigor: {ResumoRegras(cfg)}", "AUDITORIA");
+            Logger.Gravar($"💾 Configuração salva. Origem: {origem ?? "o próprio sistema"}. Regras em vigor: {ResumoRegras(cfg)}", "AUDITORIA");
         }
 
         public static string ResumoRegras(ConfigData cfg)
