@@ -128,8 +128,8 @@ async Task AtenderAsync(NetworkStream stream)
             if (pendente.Count < tamanho + 5) break;
             var pacote = pendente.GetRange(0, tamanho + 5).ToArray();
             pendente.RemoveRange(0, tamanho + 5);
-            if (!Pacote(Encoding.ASCII.GetString(pacote, 3, tamanho)).SequenceEqual(pacote)) continue; // checksum ou fim inválido
             string comando = Encoding.ASCII.GetString(pacote, 3, tamanho);
+            if (!Pacote(comando).SequenceEqual(pacote)) continue; // checksum ou fim inválido
             Console.WriteLine("<< " + comando);
             lock (trava)
             {
