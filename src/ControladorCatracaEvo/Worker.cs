@@ -390,6 +390,7 @@ namespace ControladorCatracaEvo
 
             // Introduz um contexto limpo para o status dos cartões ao reiniciar
             _ultimoStatusConfirmadoIp.Clear();
+            _blacklistedIps.Clear();
             _bancosPorIp.Clear();
             _filasPorIp.Clear();
             _bufferDeFalhaPorIp.Clear();

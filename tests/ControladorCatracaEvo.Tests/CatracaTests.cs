@@ -8,7 +8,7 @@ namespace ControladorCatracaEvo.Tests;
 public class CatracaTests
 {
     [Fact]
-    public void Hardware_nao_oficial_e_avisado_e_so_vai_para_a_lista_negra_com_a_trava()
+    public async Task Hardware_nao_oficial_e_avisado_e_so_vai_para_a_lista_negra_com_a_trava()
     {
         using (var catraca = new Catraca("101:123456"))
         using (var prog = new Controlador(catraca))
@@ -23,6 +23,14 @@ public class CatracaTests
         Thread.Sleep(4000); // mais que o intervalo de reconexão
         Assert.Equal(1, travada.Processo.Contar("Controlador conectado"));
         Assert.DoesNotContain("01+RQ+00+C", travada.Processo.Texto);
+
+        // com a trava desligada pelo painel, a recarga tira a catraca da lista negra
+        var cfg = JsonNode.Parse(await travado.Http.GetStringAsync("/api/config"))!.AsObject();
+        cfg["bloquearHardwareNaoAutorizado"] = false;
+        Assert.Equal(HttpStatusCode.OK, (await travado.Http.PostAsJsonAsync("/api/config", cfg)).StatusCode);
+        var paga = travado.Xml("m101.xml", "101:L");
+        travada.Digitar("saida 123456");
+        Ambiente.Ate(() => !File.Exists(paga), "XML apagado depois de desligar a trava", 20, () => travado.Processo.Texto);
     }
 
     [Fact]
