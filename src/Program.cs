@@ -74,10 +74,10 @@ public class Program
         {
             string path = context.Request.Path.Value?.ToLower() ?? "";
 
-            if (path.StartsWith("/config.html"))
+            if (path.TrimStart('/').StartsWith("config.html"))
             {
-                // Se não tiver o crachá (cookie) de login, manda voltar pro início!
-                if (!context.Request.Cookies.ContainsKey("session_auth"))
+                // Se não tiver o crachá (cookie) de um login válido, manda voltar pro início!
+                if (!SessaoValida(context))
                 {
                     context.Response.Redirect("/");
                     return;
@@ -95,6 +95,7 @@ public class Program
         // ==========================================
         app.MapGet("/api/config", (HttpContext context) =>
         {
+            if (!SessaoValida(context)) return Results.Unauthorized();
             var (cfg, versao) = Configuracao.CarregarComVersao();
             // a versão vai no cabeçalho — sem mudar a forma da resposta,
             // pra não quebrar quem já consome só as chaves diretas.
@@ -106,6 +107,7 @@ public class Program
         // Limpeza manual de todos os XMLs da pasta, na hora (sem esperar o limite de idade do backup automático).
         app.MapPost("/api/limpar-xml", (ControladorCatracaEvo.Worker worker, HttpContext context) =>
         {
+            if (!SessaoValida(context)) return Results.Unauthorized();
             ControladorCatracaEvo.Logger.Gravar($"👤 Limpeza manual de todos os XMLs solicitada por {DescreverOrigem(context)}.", "AUDITORIA");
             worker.LimparTodosXmlsDaPasta();
             return Results.Ok(new { ok = true, mensagem = "Limpeza executada com sucesso." });
@@ -113,6 +115,7 @@ public class Program
 
         app.MapPost("/api/config", async (ConfigData novaConfig, HttpContext context) => 
         {
+            if (!SessaoValida(context)) return Results.Unauthorized();
             // 🔒 Checa a versão: se outra pessoa da equipe alterou a configuração depois que esta
             // tela foi aberta, a gravação é recusada (HTTP 409) em vez de sobrescrever silenciosamente.
             string versaoEsperada = context.Request.Headers["X-Config-Versao"].ToString();
@@ -149,11 +152,14 @@ public class Program
 
             if (userOk && passOk)
             {
-                // 🍪 Cria o crachá de login de 8 horas
-                context.Response.Cookies.Append("session_auth", "true", new CookieOptions
+                // 🍪 Cria o crachá de login de 8 horas: um token aleatório desta sessão
+                string token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
+                var validade = DateTimeOffset.Now.AddHours(8);
+                _sessoes[token] = validade;
+                context.Response.Cookies.Append("session_auth", token, new CookieOptions
                 {
                     HttpOnly = false,
-                    Expires = DateTimeOffset.Now.AddHours(8),
+                    Expires = validade,
                     SameSite = SameSiteMode.Lax
                 });
                 Logger.Gravar($"👤 Login no painel: usuário '{loginReceived.Trim()}' (origem: {DescreverOrigem(context)}).", "AUDITORIA");
@@ -167,8 +173,9 @@ public class Program
         // ==========================================
         // 2. ROTAS DE LOGS (Tela Branca + Log Vivo)
         // ==========================================
-        app.MapGet("/api/logs", () =>
+        app.MapGet("/api/logs", (HttpContext context) =>
         {
+            if (!SessaoValida(context)) return Results.Unauthorized();
             try
             {
                 string dir = @"C:\SistemaRestaurante\Logs";
@@ -221,6 +228,7 @@ public class Program
         // ==========================================
         app.MapGet("/api/logs/stream", (HttpContext context) =>
         {
+            if (!SessaoValida(context)) return Results.Unauthorized();
             long.TryParse(context.Request.Query["desde"], out long desde);
             string arquivo = context.Request.Query["arquivo"].ToString();
 
@@ -233,6 +241,7 @@ public class Program
         // ==========================================
         app.MapGet("/api/dev/logs", (HttpContext context) =>
         {
+            if (!SessaoValida(context)) return Results.Unauthorized();
             long.TryParse(context.Request.Query["desde"], out long desde); // último ID recebido
             var entradas = ControladorCatracaEvo.Logger.LerDev(desde, out long ultimoId);
             return Results.Json(new
@@ -324,6 +333,12 @@ public class Program
         Console.ResetColor();
         app.Run();
     }
+
+    // Sessões abertas pelo login: token do cookie session_auth -> validade
+    private static readonly ConcurrentDictionary<string, DateTimeOffset> _sessoes = new();
+
+    private static bool SessaoValida(HttpContext context) =>
+        context.Request.Cookies.TryGetValue("session_auth", out var token) && _sessoes.TryGetValue(token, out var validade) && validade > DateTimeOffset.Now;
 
     // Quem mexeu (IP da máquina de origem) — só pra ficar registrado no log compartilhado, assim
     // dá pra seguir a trilha se alguém da equipe alterar algo na configuração ou nos horários.

@@ -188,7 +188,7 @@ namespace ControladorCatracaEvo
                 }
 
                 try { await EnviarMsnLiberaçãoAsync(""); } catch { }
-                try { await RestaurarEstadoDosCartoesAsync(); } catch { }
+                try { await RestaurarEstadoDosCartoesAsync(); } catch (Exception ex) { Logger.Gravar("❌ Falha ao restaurar o estado dos cartões: " + ex.Message, "ERRO"); }
 
                 _cargaInicialConcluida = true;
                 IniciarMonitoramentoArquivos();
@@ -383,62 +383,65 @@ namespace ControladorCatracaEvo
             if (_sistemaReiniciando) return;
             _sistemaReiniciando = true;
 
-            _cargaInicialConcluida = false;
-            Logger.Gravar("🔄 REINICIANDO SERVIÇOS PELA CONFIG...", "SISTEMA");
-            await PararSistemaAsync();
-            await Task.Delay(2000);
-
-            // Introduz um contexto limpo para o status dos cartões ao reiniciar
-            _ultimoStatusConfirmadoIp.Clear();
-            _blacklistedIps.Clear();
-            _bancosPorIp.Clear();
-            _filasPorIp.Clear();
-            _bufferDeFalhaPorIp.Clear();
-            _filasSyncPorIp.Clear();
-
-            _config = Configuracao.Carregar();
-            AplicarModoDev();
-            Logger.Gravar("⚙️ Regras em vigor: " + Configuracao.ResumoRegras(_config), "AUDITORIA");
-
-            foreach (var catraca in _config.Catracas)
+            try
             {
-                _bancosPorIp[catraca.Ip] = new ConcurrentDictionary<string, string>();
-                _filasPorIp[catraca.Ip] = new ConcurrentQueue<(string, string, string)>();
-                _bufferDeFalhaPorIp[catraca.Ip] = new List<(string, string, string)>();
-                _filasSyncPorIp[catraca.Ip] = new ConcurrentQueue<string>();
-                _processandoFilaPorIp[catraca.Ip] = false;
-                _confirmacoesPorIp[catraca.Ip] = false;
-                _acumuladoresPorIp[catraca.Ip] = 0;
-            }
+                _cargaInicialConcluida = false;
+                Logger.Gravar("🔄 REINICIANDO SERVIÇOS PELA CONFIG...", "SISTEMA");
+                await PararSistemaAsync();
+                await Task.Delay(2000);
 
-            await IniciarListenersTcp();
+                // Introduz um contexto limpo para o status dos cartões ao reiniciar
+                _ultimoStatusConfirmadoIp.Clear();
+                _blacklistedIps.Clear();
+                _bancosPorIp.Clear();
+                _filasPorIp.Clear();
+                _bufferDeFalhaPorIp.Clear();
+                _filasSyncPorIp.Clear();
 
-            foreach (var catraca in _config.Catracas)
-            {
-                var cli = _clientesAtivos.FirstOrDefault(c => c.Ip == catraca.Ip);
-                if (cli != null && cli.IsConectado())
+                _config = Configuracao.Carregar();
+                AplicarModoDev();
+                Logger.Gravar("⚙️ Regras em vigor: " + Configuracao.ResumoRegras(_config), "AUDITORIA");
+
+                foreach (var catraca in _config.Catracas)
                 {
-                    await TentarSincronizarBaseEspecifica(cli);
-                    int nsrGravado = LerNsrGravado(catraca.Ip); // antes do RQ: a resposta dele já regrava o NSR
-                    int nsrReal = await ObterNsrComSocketPrincipal(cli);
-                    int nsrAtual = nsrReal;
-                    if (nsrAtual > 0)
+                    _bancosPorIp[catraca.Ip] = new ConcurrentDictionary<string, string>();
+                    _filasPorIp[catraca.Ip] = new ConcurrentQueue<(string, string, string)>();
+                    _bufferDeFalhaPorIp[catraca.Ip] = new List<(string, string, string)>();
+                    _filasSyncPorIp[catraca.Ip] = new ConcurrentQueue<string>();
+                    _processandoFilaPorIp[catraca.Ip] = false;
+                    _confirmacoesPorIp[catraca.Ip] = false;
+                    _acumuladoresPorIp[catraca.Ip] = 0;
+                }
+
+                await IniciarListenersTcp();
+
+                foreach (var catraca in _config.Catracas)
+                {
+                    var cli = _clientesAtivos.FirstOrDefault(c => c.Ip == catraca.Ip);
+                    if (cli != null && cli.IsConectado())
                     {
-                        _ultimoNsrPorIp[catraca.Ip] = nsrAtual.ToString();
-                        AtualizarNsrGravado(catraca.Ip, nsrAtual);
-                        int nsrInicio = Math.Max(1, nsrAtual - 3);
-                        if (nsrGravado > 0 && nsrAtual > nsrGravado) nsrInicio = nsrGravado + 1;
-                        int diferenca = nsrAtual - nsrInicio + 1;
-                        await ColetarRegistrosPeriodoQuedaAsync(cli, diferenca, nsrInicio.ToString());
+                        await TentarSincronizarBaseEspecifica(cli);
+                        int nsrGravado = LerNsrGravado(catraca.Ip); // antes do RQ: a resposta dele já regrava o NSR
+                        int nsrReal = await ObterNsrComSocketPrincipal(cli);
+                        int nsrAtual = nsrReal;
+                        if (nsrAtual > 0)
+                        {
+                            _ultimoNsrPorIp[catraca.Ip] = nsrAtual.ToString();
+                            AtualizarNsrGravado(catraca.Ip, nsrAtual);
+                            int nsrInicio = Math.Max(1, nsrAtual - 3);
+                            if (nsrGravado > 0 && nsrAtual > nsrGravado) nsrInicio = nsrGravado + 1;
+                            int diferenca = nsrAtual - nsrInicio + 1;
+                            await ColetarRegistrosPeriodoQuedaAsync(cli, diferenca, nsrInicio.ToString());
+                        }
                     }
                 }
-            }
 
-            try { await RestaurarEstadoDosCartoesAsync(); } catch { }
-            _cargaInicialConcluida = true;
-            IniciarMonitoramentoArquivos();
-            Logger.Gravar("✅ Serviço Reiniciado e Regras Aplicadas.", "SUCESSO");
-            _sistemaReiniciando = false;
+                try { await RestaurarEstadoDosCartoesAsync(); } catch (Exception ex) { Logger.Gravar("❌ Falha ao restaurar o estado dos cartões: " + ex.Message, "ERRO"); }
+                _cargaInicialConcluida = true;
+                IniciarMonitoramentoArquivos();
+                Logger.Gravar("✅ Serviço Reiniciado e Regras Aplicadas.", "SUCESSO");
+            }
+            finally { _sistemaReiniciando = false; }
         }
 
         private async Task TentarSincronizarBaseEspecifica(ClientTcp cli)
@@ -893,7 +896,7 @@ namespace ControladorCatracaEvo
                             {
                                 _blacklistedIps[ipCatraca] = 0;
                                 var cliBlack = _clientesAtivos.FirstOrDefault(c => c.Ip == ipCatraca);
-                                if (cliBlack != null) { cliBlack.Parar(); _clientesAtivos.Remove(cliBlack); }
+                                if (cliBlack != null) { cliBlack.Parar(); _clientesAtivos = _clientesAtivos.Where(c => c != cliBlack).ToList(); } // lista nova: quem percorre a antiga não quebra
                                 Logger.Dev($"[{ipCatraca}] lista negra aplicada + Parar(): auto-reconexão encerrada", "HARDWARE");
                                 return;
                             }
@@ -1308,9 +1311,8 @@ namespace ControladorCatracaEvo
 
         private void DispararFilaDeEnvio(string ip)
         {
-            if (_processandoFilaPorIp.TryGetValue(ip, out bool processando) && !processando)
+            if (_processandoFilaPorIp.TryUpdate(ip, true, false)) // marca e confere numa só operação: um worker por fila
             {
-                _processandoFilaPorIp[ip] = true;
                 _ = Task.Run(() => ProcessarFilaIsolada(ip));
             }
             else
@@ -1464,6 +1466,7 @@ namespace ControladorCatracaEvo
 
             _acumuladoresPorIp[ip] = 0;
             _processandoFilaPorIp[ip] = false;
+            if (!s && !fila.IsEmpty) DispararFilaDeEnvio(ip); // enfileirado depois da última volta do laço
         }
 
         private byte[] GerarPacoteHex(string m)

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net;
+using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -144,6 +145,8 @@ public sealed class Controlador : IDisposable
         File.WriteAllText(ArquivoConfig, cfg.ToJsonString());
         Http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = new Uri($"http://127.0.0.1:{PortaWeb}") };
         Iniciar();
+        // a configuração, a limpeza e os logs pedem o login do painel
+        Http.PostAsJsonAsync("/api/login", new { usuario = "operador", senha = Ambiente.SENHA_WEB }).Result.EnsureSuccessStatusCode();
     }
 
     public string ArquivoConfig => Path.Combine(Pasta, "config.json");

@@ -20,12 +20,22 @@ public class PainelTests : IClassFixture<PainelSemCatraca>
     [Fact]
     public async Task Monitor_login_e_menu_admin_protegido_pelo_cookie()
     {
-        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = _prog.Http.BaseAddress };
+        var cookies = new HttpClientHandler { AllowAutoRedirect = false };
+        using var http = new HttpClient(cookies) { BaseAddress = _prog.Http.BaseAddress };
         Assert.Contains("/api/comandas", await http.GetStringAsync("/"));
 
         var semCookie = await http.GetAsync("/config.html");
         Assert.Equal(HttpStatusCode.Redirect, semCookie.StatusCode);
         Assert.Equal("/", semCookie.Headers.Location!.OriginalString);
+
+        // um crachá escrito à mão não é login: nem o menu (também com barras a mais) nem a configuração, a limpeza e os logs
+        cookies.CookieContainer.Add(http.BaseAddress!, new Cookie("session_auth", "true"));
+        Assert.Equal(HttpStatusCode.Redirect, (await http.GetAsync("/config.html")).StatusCode);
+        Assert.Equal(HttpStatusCode.Redirect, (await http.GetAsync(new Uri($"{http.BaseAddress}/config.html"))).StatusCode);
+        foreach (var rota in new[] { "/api/config", "/api/logs", "/api/logs/stream", "/api/dev/logs" })
+            Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync(rota)).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await http.PostAsJsonAsync("/api/config", new { pastaMonitorada = "/" })).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await http.PostAsync("/api/limpar-xml", null)).StatusCode);
 
         var errado = await http.PostAsJsonAsync("/api/login", new { usuario = "operador", senha = "errada" });
         Assert.Equal(HttpStatusCode.Unauthorized, errado.StatusCode);
@@ -62,6 +72,16 @@ public class PainelTests : IClassFixture<PainelSemCatraca>
         var atual = await _prog.Http.GetAsync("/api/config");
         Assert.Equal(nova, atual.Headers.GetValues("X-Config-Versao").Single());
         Assert.Equal("23:59", (string)(await Json(atual))["horarioLimpezaXml"]!);
+
+        // uma recarga que falha (pasta inválida) não trava as seguintes
+        int recargas = _prog.Processo.Contar("Serviço Reiniciado e Regras Aplicadas");
+        var quebrada = (await Json(atual)).AsObject();
+        string pastaBoa = (string)quebrada["pastaMonitorada"]!;
+        quebrada["pastaMonitorada"] = Path.Combine(_prog.ArquivoConfig, "xml");
+        Assert.Equal(HttpStatusCode.InternalServerError, (await _prog.Http.PostAsJsonAsync("/api/config", quebrada)).StatusCode);
+        quebrada["pastaMonitorada"] = pastaBoa;
+        Assert.Equal(HttpStatusCode.OK, (await _prog.Http.PostAsJsonAsync("/api/config", quebrada)).StatusCode);
+        _prog.Processo.Esperar("Serviço Reiniciado e Regras Aplicadas", recargas + 1, 5);
     }
 
     [Fact]
