@@ -13,7 +13,6 @@ using System.Threading;
 
 namespace ControladorCatracaEvo
 {
-    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
     [SupportedOSPlatform("windows")]
     public class Worker : BackgroundService
     {
@@ -161,8 +160,7 @@ namespace ControladorCatracaEvo
 
                         Logger.Gravar($"[{catraca.Ip}] 🔍 Configurando NSR base da catraca no boot...", "CONFIG");
                         int nsrGravado = LerNsrGravado(catraca.Ip); // antes do RQ: a resposta dele já regrava o NSR
-                        int nsrReal = await ObterNsrComSocketPrincipal(cli);
-                        int nsrAtual = nsrReal;
+                        int nsrAtual = await ObterNsrComSocketPrincipal(cli);
 
                         if (nsrAtual > 0)
                         {
@@ -422,8 +420,7 @@ namespace ControladorCatracaEvo
                     {
                         await TentarSincronizarBaseEspecifica(cli);
                         int nsrGravado = LerNsrGravado(catraca.Ip); // antes do RQ: a resposta dele já regrava o NSR
-                        int nsrReal = await ObterNsrComSocketPrincipal(cli);
-                        int nsrAtual = nsrReal;
+                        int nsrAtual = await ObterNsrComSocketPrincipal(cli);
                         if (nsrAtual > 0)
                         {
                             _ultimoNsrPorIp[catraca.Ip] = nsrAtual.ToString();
@@ -649,19 +646,15 @@ namespace ControladorCatracaEvo
                 int margem = (_config.MargemRecuperacaoMinutos > 0) ? _config.MargemRecuperacaoMinutos : 15;
                 var match = Regex.Matches(dados, @"(\d+)\[(081|81|032|32)\[(\d+)\[(\d{2}/\d{2}/\d{4} \d{2}:\d{2}:\d{2})");
 
-                int contagemProcessada = 0;
                 foreach (Match m in match)
                 {
-                    contagemProcessada++;
                     string cod = m.Groups[2].Value;
                     string idBruto = m.Groups[3].Value.TrimStart('0');
                     if (string.IsNullOrEmpty(idBruto)) idBruto = "0";
                     DateTime dh = DateTime.MinValue;
                     bool parseOk = DateTime.TryParseExact(m.Groups[4].Value, "dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out dh);
 
-                    var resolved = BuscarNoCacheIsolado(idBruto, ipCatraca);
-                    string matricula = resolved.matricula;
-                    string rfidCartao = resolved.rfid;
+                    var (matricula, _) = BuscarNoCacheIsolado(idBruto, ipCatraca);
                     string idComanda = matricula != "0" ? matricula : idBruto;
 
                     if (cod == "081" || cod == "81")
@@ -791,9 +784,7 @@ namespace ControladorCatracaEvo
                         {
                             try
                             {
-                                var tupla = BuscarNoCacheIsolado(idFragmento, ipCatraca);
-                                string mat = tupla.matricula;
-                                string rfid = tupla.rfid;
+                                var (mat, rfid) = BuscarNoCacheIsolado(idFragmento, ipCatraca);
                                 string cId = mat != "0" ? mat : idFragmento;
                                 string cRf = rfid != "0" && rfid != "N/D" ? rfid : "";
                                 Logger.Gravar($"[{ipCatraca}] 🏃 SAÍDA (Frag. Órfão)! Comanda: {cId} [RFID: {(string.IsNullOrEmpty(cRf) ? idFragmento : cRf)}]", "SAIDA");
@@ -925,9 +916,7 @@ namespace ControladorCatracaEvo
 
                             if (hdr == "32")
                             {
-                                var tupla = BuscarNoCacheIsolado(cId, ipCatraca);
-                                string mat = tupla.matricula;
-                                string rf = tupla.rfid;
+                                var (mat, rf) = BuscarNoCacheIsolado(cId, ipCatraca);
                                 Logger.Gravar($"[{ipCatraca}] 🍔 Acesso Negado (Com Consumo): {(mat != "0" ? mat : cId)} [RFID: {rf}]", "AVISO");
                                 if (cId != "0")
                                 {
@@ -952,9 +941,7 @@ namespace ControladorCatracaEvo
                                     return;
                                 }
 
-                                var tupla = BuscarNoCacheIsolado(cFinal, ipCatraca);
-                                string mat = tupla.matricula;
-                                string rf = tupla.rfid;
+                                var (mat, rf) = BuscarNoCacheIsolado(cFinal, ipCatraca);
 
                                 if (t == "1")
                                 {
@@ -1221,7 +1208,7 @@ namespace ControladorCatracaEvo
 
                         if (xmlAinda)
                         {
-                            Logger.Gravar($"🛡️ Faxina ignorada: XML da comanda {idComanda} é recente ({(DateTime.Now - dataCriacaoBraço!.Value).TotalSeconds:F0}s). Cliente ainda pode estar no local.", "SISTEMA");
+                            Logger.Gravar($"🛡️ Faxina ignorada: XML da comanda {idComanda} é recente ({(DateTime.Now - dataCriacaoBraço.Value).TotalSeconds:F0}s). Cliente ainda pode estar no local.", "SISTEMA");
                             return;
                         }
                         Logger.Gravar("🧹 Faxina Ativa: Cliente " + idComanda + " já saiu. Removendo sujeira...", "SISTEMA");
@@ -1233,9 +1220,7 @@ namespace ControladorCatracaEvo
                     {
                         if (!_blacklistedIps.ContainsKey(ipCatraca))
                         {
-                            var tupla = BuscarNoCacheIsolado(idComanda, ipCatraca);
-                            string matriculaAlvo = tupla.matricula;
-                            string rfidOriginal = tupla.rfid;
+                            var (matriculaAlvo, rfidOriginal) = BuscarNoCacheIsolado(idComanda, ipCatraca);
 
                             if (matriculaAlvo == "0" || string.IsNullOrEmpty(matriculaAlvo))
                             {
