@@ -185,7 +185,7 @@ namespace ControladorCatracaEvo
                     }
                 }
 
-                try { await EnviarMsnLiberaçãoAsync(""); } catch { }
+                try { await EnviarMensagemBloqueioAsync(""); } catch { }
                 try { await RestaurarEstadoDosCartoesAsync(); } catch (Exception ex) { Logger.Gravar("❌ Falha ao restaurar o estado dos cartões: " + ex.Message, "ERRO"); }
 
                 _cargaInicialConcluida = true;
@@ -244,9 +244,9 @@ namespace ControladorCatracaEvo
             }
         }
 
-        private async Task EnviarMsnLiberaçãoAsync(string msnExtra)
+        private async Task EnviarMensagemBloqueioAsync(string textoExtra)
         {
-            string comandoHex = "01+EC+00+BLOQ_MSG_LN1[Acesso Negado]BLOQ_MSG_LN2[Valide no Caixa" + msnExtra + "]";
+            string comandoHex = "01+EC+00+BLOQ_MSG_LN1[Acesso Negado]BLOQ_MSG_LN2[Valide no Caixa" + textoExtra + "]";
             await EnviarComandoGenericoComConfirmacao(comandoHex, "Mensagem Padrão");
         }
 
@@ -627,10 +627,10 @@ namespace ControladorCatracaEvo
                     var lista = LerDadosDoXml(arq);
                     if (lista != null && lista.Any(x => x.id == idComanda))
                     {
-                        DateTime dcriation = File.GetCreationTime(arq);
-                        if (maisRecenteDataCriacao == null || dcriation > maisRecenteDataCriacao.Value)
+                        DateTime dataCriacao = File.GetCreationTime(arq);
+                        if (maisRecenteDataCriacao == null || dataCriacao > maisRecenteDataCriacao.Value)
                         {
-                            maisRecenteDataCriacao = dcriation;
+                            maisRecenteDataCriacao = dataCriacao;
                         }
                     }
                 }
@@ -644,9 +644,9 @@ namespace ControladorCatracaEvo
             try
             {
                 int margem = (_config.MargemRecuperacaoMinutos > 0) ? _config.MargemRecuperacaoMinutos : 15;
-                var match = Regex.Matches(dados, @"(\d+)\[(081|81|032|32)\[(\d+)\[(\d{2}/\d{2}/\d{4} \d{2}:\d{2}:\d{2})");
+                var eventos = Regex.Matches(dados, @"(\d+)\[(081|81|032|32)\[(\d+)\[(\d{2}/\d{2}/\d{4} \d{2}:\d{2}:\d{2})");
 
-                foreach (Match m in match)
+                foreach (Match m in eventos)
                 {
                     string cod = m.Groups[2].Value;
                     string idBruto = m.Groups[3].Value.TrimStart('0');
@@ -661,15 +661,15 @@ namespace ControladorCatracaEvo
                     {
                         if (parseOk)
                         {
-                            bool saidaVinculadaNoTimingOuDefault = false;
+                            bool saidaDentroDaMargem = false;
                             var dataCriacaoXml = ObterDataCriacaoXmlDaComanda(idComanda);
                             if (dataCriacaoXml != null)
                             {
                                 if (dh >= dataCriacaoXml.Value.AddMinutes(-margem))
-                                    saidaVinculadaNoTimingOuDefault = true;
+                                    saidaDentroDaMargem = true;
                             }
 
-                            if (saidaVinculadaNoTimingOuDefault)
+                            if (saidaDentroDaMargem)
                             {
                                 Logger.Gravar($"[{ipCatraca}] ⏱️ Evento offline (Saída) validado às {dh:HH:mm:ss}! Analisando exclusão da comanda {idComanda}...", "SISTEMA");
                                 RemoverComandaLixoPosQueda(idComanda);
@@ -912,7 +912,7 @@ namespace ControladorCatracaEvo
                         {
                             string hdr = partes[0].Split('+').Last();
                             string cId = string.IsNullOrWhiteSpace(partes[1]) ? "0" : Regex.Replace(partes[1], @"[^0-9]", "").TrimStart('0');
-                            string t = partes.Length > 3 ? partes[3] : "?";
+                            string direcao = partes.Length > 3 ? partes[3] : "?";
 
                             if (hdr == "32")
                             {
@@ -937,13 +937,13 @@ namespace ControladorCatracaEvo
 
                                 if (string.IsNullOrEmpty(cFinal) || cFinal == "0")
                                 {
-                                    Logger.Gravar($"[{ipCatraca}] 🔄 Giro {(t == "1" ? "Entrada" : "Saída")} sem ID.", "INFO");
+                                    Logger.Gravar($"[{ipCatraca}] 🔄 Giro {(direcao == "1" ? "Entrada" : "Saída")} sem ID.", "INFO");
                                     return;
                                 }
 
                                 var (mat, rf) = BuscarNoCacheIsolado(cFinal, ipCatraca);
 
-                                if (t == "1")
+                                if (direcao == "1")
                                 {
                                     Logger.Gravar($"[{ipCatraca}] 🚶 ENTRADA! Comanda: {mat} [RFID: {rf}]", "INFO");
                                 }
@@ -1151,8 +1151,8 @@ namespace ControladorCatracaEvo
                 {
                     var arquivos = Directory.GetFiles(_config.PastaMonitorada, "*.xml")
                                             .Where(f => f.EndsWith(".xml", StringComparison.OrdinalIgnoreCase));
-                    bool lEsquerda = false;
-                    bool cEsquerda = false;
+                    bool temL = false;
+                    bool temC = false;
                     bool encontradaNoDisco = false;
                     bool falhaLeitura = false;
 
@@ -1170,8 +1170,8 @@ namespace ControladorCatracaEvo
                             if (reg.id == idComanda)
                             {
                                 encontradaNoDisco = true;
-                                if (RegraStatus.EhLiberacao(reg.evento)) lEsquerda = true;
-                                if (RegraStatus.EhBloqueio(reg.evento)) cEsquerda = true;
+                                if (RegraStatus.EhLiberacao(reg.evento)) temL = true;
+                                if (RegraStatus.EhBloqueio(reg.evento)) temC = true;
                             }
                         }
                     }
@@ -1182,8 +1182,8 @@ namespace ControladorCatracaEvo
                         return;
                     }
 
-                    string statusFinal = RegraStatus.Calcular(encontradaNoDisco, lEsquerda, cEsquerda, _config);
-                    Logger.Dev($"Comanda {idComanda}: encontrada={encontradaNoDisco} L={lEsquerda} C={cEsquerda} priorizarL={_config.PriorizarLiberacao} inverter={_config.InverterLogica} => {statusFinal}", "DECISAO");
+                    string statusFinal = RegraStatus.Calcular(encontradaNoDisco, temL, temC, _config);
+                    Logger.Dev($"Comanda {idComanda}: encontrada={encontradaNoDisco} L={temL} C={temC} priorizarL={_config.PriorizarLiberacao} inverter={_config.InverterLogica} => {statusFinal}", "DECISAO");
 
                     Logger.Gravar("📂 XML Atualizado. " + idComanda + " -> " + (statusFinal == "1" ? "LIVRE" : "BLOQ"), "INFO");
 
@@ -1203,12 +1203,12 @@ namespace ControladorCatracaEvo
 
                     if (!idPossuiRegistroRealNasCatracas && encontradaNoDisco && statusFinal == "1")
                     {
-                        DateTime? dataCriacaoBraço = ObterDataCriacaoXmlDaComanda(idComanda);
-                        bool xmlAinda = dataCriacaoBraço != null && (DateTime.Now - dataCriacaoBraço.Value).TotalMinutes < 5;
+                        DateTime? dataCriacaoXml = ObterDataCriacaoXmlDaComanda(idComanda);
+                        bool xmlRecente = dataCriacaoXml != null && (DateTime.Now - dataCriacaoXml.Value).TotalMinutes < 5;
 
-                        if (xmlAinda)
+                        if (xmlRecente)
                         {
-                            Logger.Gravar($"🛡️ Faxina ignorada: XML da comanda {idComanda} é recente ({(DateTime.Now - dataCriacaoBraço.Value).TotalSeconds:F0}s). Cliente ainda pode estar no local.", "SISTEMA");
+                            Logger.Gravar($"🛡️ Faxina ignorada: XML da comanda {idComanda} é recente ({(DateTime.Now - dataCriacaoXml.Value).TotalSeconds:F0}s). Cliente ainda pode estar no local.", "SISTEMA");
                             return;
                         }
                         Logger.Gravar("🧹 Faxina Ativa: Cliente " + idComanda + " já saiu. Removendo sujeira...", "SISTEMA");
