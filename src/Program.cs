@@ -61,7 +61,7 @@ public class Program
 
         builder.Services.AddWindowsService(options =>
         {
-            options.ServiceName = "XmlEvoServicePlus";
+            options.ServiceName = ControladorCatracaEvo.Worker.NOME_SERVICO;
         });
 
         builder.Services.AddSingleton<ControladorCatracaEvo.Worker>();

@@ -25,7 +25,9 @@ namespace ControladorCatracaEvo
         /// </summary>
         public List<string> Arquivos { get; set; } = new List<string>();
 
-        public string DataRef { get; set; } = ""; public bool TemL { get; set; }
+        public string DataRef { get; set; } = "";
+
+        public bool TemL { get; set; }
 
         public bool TemC { get; set; }
 
